@@ -273,6 +273,7 @@ namespace gamelink
 
             int total_not_mine = total_others(); // Not the web forum
             Console.WriteLine("Total others {0} was {1} ", total_not_mine, last_tot);
+            if (total_not_mine > last_tot) report_user("");
             last_tot = total_not_mine;
 
             lock (lobbies)
@@ -596,7 +597,7 @@ namespace gamelink
             bool run_looper = true;
             String dataFromClient = null;
 
-            while (run_looper)
+            while (run_looper && !c.closenow)
             {
                 bool timedout = false;
                 try
@@ -606,7 +607,7 @@ namespace gamelink
                 }
                 catch (IOException e)
                 {
-                    if (!e.Message.Contains("period of time"))
+                    if ((e.InnerException as SocketException)?.SocketErrorCode != SocketError.TimedOut)
                     {
                         log(String.Format("io Exception {0}", e.Message));
                         break;
@@ -653,6 +654,7 @@ namespace gamelink
                 c.lobby.clientlist.Remove(c);
             }
             c.lobby = null;
+            tcpClient.Close();
         }
     }
 
