@@ -189,7 +189,7 @@ namespace gamelink
         // Returns a seconds value
         float gettime()
         {
-            return DateTime.Now.DayOfYear * 60f * 60f * 24f + DateTime.Now.Hour * 60f * 60f + DateTime.Now.Minute * 60f;
+            return Environment.TickCount64 / 1000f;
         }
         static int last_tot = 0;
         static float last_report = 0;
@@ -299,7 +299,7 @@ namespace gamelink
             }
 
             int totalusers = total_users();
-            Console.WriteLine("Total users={0}  active games={1} con/min={2:0.00} msg/sec={3} k/sec={4} lobby={5} msgsize={6}", totalusers + totalcurrent, nLobbies, curspeed, curmsg / 60, curk / 60 / 1000, totalcurrent, curk / (curn + 1));
+            Console.WriteLine("Total users={0}  active games={1} con/min={2:0.00} msg/sec={3} k/sec={4} lobby={5} msgsize={6}", totalusers, nLobbies, curspeed, curmsg / 60, curk / 60 / 1000, totalcurrent, curk / (curn + 1));
 
             logfmt("{0},{1},{2},{3},{4},{5}", DateTime.Now.ToString(), totalusers, nLobbies, curspeed, curmsg / 60, curk / 60);
             curmsg = curk = curn = 0;
@@ -330,9 +330,9 @@ namespace gamelink
                 // create a thread to handle communication
                 Thread t = new Thread(new ParameterizedThreadStart(HandleClient));
                 Client client = new Client(newClient, current);
-                lock (current)
+                lock (client.lobby)
                 {
-                    current.clientlist.Add(client);
+                    client.lobby.clientlist.Add(client);
                 }
                 t.Start(client);
             }
@@ -362,8 +362,8 @@ namespace gamelink
 
         private void send_chan(Client c, String data)
         {
-            curk += data.Length;
-            curn++;
+            Interlocked.Add(ref curk, data.Length);
+            Interlocked.Increment(ref curn);
             lock (c)
             {
                 if (c.tosend.Length < 50000)
@@ -373,34 +373,38 @@ namespace gamelink
 
         private bool set_lobby(Client c, int id)
         {
-            foreach (var l in lobbies)
+            lock (lobbies)
             {
-                logit(c, "Looking for right lobby id={0} lobbyid={1} pid={2}", id, l.lobbyid, l.pid);
-                if (l.lobbyid == id)
+                foreach (var l in lobbies)
                 {
-                    lock (c.lobby)
+                    logit(c, "Looking for right lobby id={0} lobbyid={1} pid={2}", id, l.lobbyid, l.pid);
+                    if (l.lobbyid == id)
                     {
-                        c.lid = id;
-                        c.lobby.clientlist.Remove(c);
-                        c.lobby = l;
-                        c.lobby.clientlist.Add(c);
-                        logit(c, "Assigned this client the the lobby in question..");
-                        foreach (var l2 in c.lobby.clientlist)
-                            logit(c, "Clients: {0}", l2.username);
-                        return true;
+                        lock (c.lobby) lock (l)
+                        {
+                            c.lid = id;
+                            c.lobby.clientlist.Remove(c);
+                            c.lobby = l;
+                            c.lobby.clientlist.Add(c);
+                            logit(c, "Assigned this client the the lobby in question..");
+                            foreach (var l2 in c.lobby.clientlist)
+                                logit(c, "Clients: {0}", l2.username);
+                            return true;
+                        }
                     }
                 }
+                Lobby newone = new Lobby(id);
+                lobbies.Add(newone);
+                if (id >= lid) lid = id + 1;
+                c.lid = id;
+                lock (c.lobby) c.lobby.clientlist.Remove(c);
+                c.lobby = newone;
+                c.lobby.clientlist.Add(c);
+                logit(c, "Assigned this client the the lobby in question and created it. {0}", id);
+                foreach (var l2 in c.lobby.clientlist)
+                    logit(c, "Clients: {0}", l2.username);
+                return true;
             }
-            Lobby newone = new Lobby(id);
-            lobbies.Add(newone);
-            c.lid = id;
-            c.lobby.clientlist.Remove(c);
-            c.lobby = newone;
-            c.lobby.clientlist.Add(c);
-            logit(c, "Assigned this client the the lobby in question and created it. {0}", id);
-            foreach (var l2 in c.lobby.clientlist)
-                logit(c, "Clients: {0}", l2.username);
-            return true;
         }
 
         // Process a message sent to us and decide what to do with it
@@ -414,9 +418,9 @@ namespace gamelink
             String[] args = data.Split(delim);
             if (args.Length < 1) return;
             String cmd = args[0];
-            curmsg++;
-            curk += data.Length;
-            curn++;
+            Interlocked.Increment(ref curmsg);
+            Interlocked.Add(ref curk, data.Length);
+            Interlocked.Increment(ref curn);
             if (cmd == "login")
             {
                 send_chan(c, "ok login: worked");
@@ -447,7 +451,7 @@ namespace gamelink
             {
                 // Get the next available number
                 int assignednum;
-                lock (c)
+                lock (lobbies)
                 {
                     assignednum = ++current.pid;
                     curspeed++;
@@ -498,8 +502,11 @@ namespace gamelink
 
         public void new_lobby()
         {
-            current = new Lobby(lid++);
-            lobbies.Add(current);
+            lock (lobbies)
+            {
+                current = new Lobby(lid++);
+                lobbies.Add(current);
+            }
         }
 
         public void log(String str)

@@ -95,8 +95,8 @@ namespace gamelink.tests
         public void ping_reports_total_current_lobby_and_own_lobby()
         {
             start(27302);
+            using var b = new Cli(27302); // accepted before a's reply comes
             using var a = new Cli(27302);
-            using var b = new Cli(27302);
             Assert.Equal("ok lobby: joined something", a.ask("lobby 6"));
             Assert.Equal("ok total 2 lobby 1 speed 0 lid 6", a.ask("ping"));
         }
@@ -157,6 +157,9 @@ namespace gamelink.tests
             Assert.StartsWith("ok total", a.read());
             Assert.StartsWith("ok total", other.ask("ping"));
             Assert.Contains("send_all: bob 0 [send hi all] lid=3", File.ReadAllText("lobby_3.log"));
+            // Joins and leaves while b's lines are relayed in lobby 3
+            new Thread(() => { try { while (true) b.say("send x"); } catch (Exception) { } }) { IsBackground = true }.Start();
+            for (int i = 0; i < 2000; i++) { other.ask("lobby 3"); other.ask("lobby 4"); }
         }
 
         [Fact]
@@ -185,6 +188,10 @@ namespace gamelink.tests
             String[] rows = read_log("gamelink.log").Trim().Split('\n');
             String[] row = rows[rows.Length - 1].Split(',');
             Assert.Equal(new[] { "1", "2" }, row[2..4]); // 1 user, lobbies 2 and 5
+            // New lobbies while the minute tasks go through them
+            var t = new Thread(() => { try { for (int i = 0; i < 100000; i++) a.say("newlobby"); a.ask("ping"); } catch (Exception) { } });
+            t.Start();
+            console_of(() => { while (t.IsAlive) s.minute_tasks(); });
         }
 
         [Fact]
