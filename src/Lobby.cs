@@ -436,7 +436,7 @@ namespace gamelink
                 c.closenow = true;
             else if (cmd == "echo")
             {
-                send_chan(c, String.Format("echo back"));
+                send_chan(c, "echo back");
             }
             else if (cmd == "ping")
             {
@@ -595,7 +595,7 @@ namespace gamelink
         public void HandleClient(object obj)
         {
             Client c = (Client)obj;
-            TcpClient tcpClient = (TcpClient)c.tcp;
+            TcpClient tcpClient = c.tcp;
 
             tcpClient.NoDelay = true;
             tcpClient.ReceiveTimeout = 30000;
