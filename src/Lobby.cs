@@ -550,11 +550,11 @@ namespace gamelink
                 }
 
                 int iend = inque.IndexOfAny("\r\n".ToArray());
-                String delim = inque.Substring(0, iend);
+                String line = inque.Substring(0, iend);
                 inque = inque.Substring(iend + 1);
                 // Parse the data and always process 1 command
 
-                return delim;
+                return line;
             }
         }
 
