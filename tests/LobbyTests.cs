@@ -75,8 +75,8 @@ namespace gamelink.tests
             var p = Process.Start(new ProcessStartInfo("dotnet", "run --project src") { WorkingDirectory = root, RedirectStandardOutput = true });
             try
             {
-                using (var a = new Cli(27222)) Assert.StartsWith("ok total 1 ", a.ask("ping"));
-                using (var b = new Cli(27223)) Assert.StartsWith("ok total 1 ", b.ask("ping"));
+                using (var a = new Cli(TcpServer.DEFAULT_PORT)) Assert.StartsWith("ok total 1 ", a.ask("ping"));
+                using (var b = new Cli(TcpServer.DEFAULT_PORT + 1)) Assert.StartsWith("ok total 1 ", b.ask("ping"));
             }
             finally { p.Kill(true); }
         }
