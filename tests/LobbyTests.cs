@@ -156,7 +156,7 @@ namespace gamelink.tests
             Assert.Equal("send hi all", a.ask("ping"));
             Assert.StartsWith("ok total", a.read());
             Assert.StartsWith("ok total", other.ask("ping"));
-            Assert.Contains("send_all: bob 0 [send hi all] lid=3", File.ReadAllText("lobby_3.log"));
+            Assert.Contains("send_all: bob 0 [send hi all] lid=3", read_log("lobby_3.log"));
             // Joins and leaves while b's lines are relayed in lobby 3
             new Thread(() => { try { while (true) b.say("send x"); } catch (Exception) { } }) { IsBackground = true }.Start();
             for (int i = 0; i < 2000; i++) { other.ask("lobby 3"); other.ask("lobby 4"); }
